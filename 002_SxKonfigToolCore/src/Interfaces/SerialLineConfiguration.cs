@@ -1,0 +1,18 @@
+namespace SxKonfigTool.Core.Interfaces;
+
+public enum SerialHandshakeMode
+{
+    None,
+    RtsCts
+}
+
+/// <summary>
+/// Records how far the protocol description for an interface has been confirmed.
+/// </summary>
+public enum ProtocolEvidence
+{
+    ManufacturerProtocolDocumentation,
+    ManufacturerOperatingManual,
+    ReverseEngineered,
+    NotYetVerified
+}

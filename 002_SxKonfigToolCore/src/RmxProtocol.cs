@@ -1,0 +1,37 @@
+namespace SxKonfigTool.Core;
+
+/// <summary>
+/// One channel value report; IsValid and IsLocalWrite are passed through unchanged from the
+/// constructor.
+/// </summary>
+public sealed class RmxChannelChangedEventArgs : EventArgs
+{
+    /// <summary>
+    /// The channel number is not range-checked here.
+    /// </summary>
+    public RmxChannelChangedEventArgs(int channel, byte value, bool isValid, bool isLocalWrite)
+    {
+        Channel = channel;
+        Value = value;
+        IsValid = isValid;
+        IsLocalWrite = isLocalWrite;
+    }
+
+    public int Channel { get; }
+    public byte Value { get; }
+    public bool IsValid { get; }
+    public bool IsLocalWrite { get; }
+}
+
+/// <summary>
+/// Reports the new track power state; true means power is on.
+/// </summary>
+public sealed class RmxTrackPowerChangedEventArgs : EventArgs
+{
+    public RmxTrackPowerChangedEventArgs(bool isEnabled)
+    {
+        IsEnabled = isEnabled;
+    }
+
+    public bool IsEnabled { get; }
+}
