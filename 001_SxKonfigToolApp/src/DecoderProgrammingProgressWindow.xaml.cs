@@ -131,27 +131,27 @@ public partial class DecoderProgrammingProgressWindow : Window, INotifyPropertyC
         // Unlisted actions leave the activity text empty.
         return progress.Action switch
         {
-            DecoderProgrammingProgressAction.WritingParameterNumber =>
+            DecoderProgrammingProgressAction.SelectParameter =>
                 _isGerman
                     ? $"Parameter {parameter} wird in SX-Adresse 1 geschrieben."
                     : $"Writing parameter {parameter} to SX address 1.",
-            DecoderProgrammingProgressAction.WaitingAfterParameterSelection =>
+            DecoderProgrammingProgressAction.WaitForDecoder =>
                 _isGerman
                     ? $"Warten auf die Decoder-Rückmeldung für Parameter {parameter} über SX-Adresse 2."
                     : $"Waiting for the decoder response for parameter {parameter} on SX address 2.",
-            DecoderProgrammingProgressAction.ReadingParameter =>
+            DecoderProgrammingProgressAction.ReadValue =>
                 _isGerman
                     ? $"Parameter {parameter} wird aus SX-Adresse 2 gelesen."
                     : $"Reading parameter {parameter} from SX address 2.",
-            DecoderProgrammingProgressAction.WritingParameter =>
+            DecoderProgrammingProgressAction.WriteValue =>
                 _isGerman
                     ? $"Wert {value} für Parameter {parameter} wird in SX-Adresse 2 geschrieben."
                     : $"Writing value {value} for parameter {parameter} to SX address 2.",
-            DecoderProgrammingProgressAction.WaitingAfterParameterWrite =>
+            DecoderProgrammingProgressAction.WaitAfterWrite =>
                 _isGerman
                     ? $"Warten nach dem Schreiben von Parameter {parameter} auf SX-Adresse 2."
                     : $"Waiting after writing parameter {parameter} to SX address 2.",
-            DecoderProgrammingProgressAction.WaitingBeforeVerification =>
+            DecoderProgrammingProgressAction.WaitBeforeVerification =>
                 _isGerman
                     ? "Warten vor dem Rücklesen und Prüfen der geschriebenen Werte."
                     : "Waiting before reading back and verifying the written values.",

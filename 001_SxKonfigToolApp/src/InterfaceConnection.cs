@@ -73,9 +73,9 @@ public sealed class InterfaceConnection : IAsyncDisposable
     public bool SupportsSx2Monitoring =>
         _profile.ProtocolId is "fcc" or "zs2";
     public bool SupportsTrackPower =>
-        _profile.Capabilities.HasFlag(InterfaceCapabilities.TrackPowerControl);
+        _profile.Capabilities.HasFlag(InterfaceCapabilities.TrackPower);
     public bool SupportsWholeAddressWrite =>
-        _profile.Capabilities.HasFlag(InterfaceCapabilities.WholeAddressWrite);
+        _profile.Capabilities.HasFlag(InterfaceCapabilities.WriteSx);
 
     public event EventHandler<TrackPowerChangedEventArgs>? TrackPowerChanged;
     public event EventHandler<Exception>? CommunicationError;
@@ -713,7 +713,7 @@ public sealed class InterfaceConnection : IAsyncDisposable
             // same remaining-time estimate as the write and read steps.
             await tracker.DelayAsync(
                     DecoderProgrammingPlan.VerificationDelay,
-                    DecoderProgrammingProgressAction.VerificationDelay,
+                    DecoderProgrammingProgressAction.WaitBeforeVerification,
                     parameter: null,
                     value: null,
                     cancellationToken)
@@ -755,7 +755,7 @@ public sealed class InterfaceConnection : IAsyncDisposable
                 .ConfigureAwait(false);
             await tracker.DelayAsync(
                     DecoderProgrammingPlan.SettleDelay,
-                    DecoderProgrammingProgressAction.SettleDelay,
+                    DecoderProgrammingProgressAction.WaitForDecoder,
                     parameter,
                     value: null,
                     cancellationToken)
@@ -819,16 +819,16 @@ public sealed class InterfaceConnection : IAsyncDisposable
                             cancellationToken)
                         .ConfigureAwait(false);
                     break;
-                case DecoderProgrammingStepType.Delay:
+                case DecoderProgrammingStepType.WaitForDecoder:
                     await tracker.DelayAsync(
                             DecoderProgrammingPlan.SettleDelay,
-                            DecoderProgrammingProgressAction.SettleDelay,
+                            DecoderProgrammingProgressAction.WaitForDecoder,
                             step.Parameter,
                             value: null,
                             cancellationToken)
                         .ConfigureAwait(false);
                     break;
-                case DecoderProgrammingStepType.WriteValue:
+                case DecoderProgrammingStepType.WriteUserValue:
                     tracker.Report(
                         DecoderProgrammingProgressAction.WriteValue,
                         step.Parameter,
@@ -843,16 +843,16 @@ public sealed class InterfaceConnection : IAsyncDisposable
                             cancellationToken)
                         .ConfigureAwait(false);
                     break;
-                case DecoderProgrammingStepType.WaitForStableReadback:
+                case DecoderProgrammingStepType.WaitAfterWrite:
                     await tracker.DelayAsync(
                             DecoderProgrammingPlan.SettleDelay,
-                            DecoderProgrammingProgressAction.WaitForStableReadback,
+                            DecoderProgrammingProgressAction.WaitAfterWrite,
                             step.Parameter,
                             step.Value,
                             cancellationToken)
                         .ConfigureAwait(false);
                     break;
-                case DecoderProgrammingStepType.ReadValue:
+                case DecoderProgrammingStepType.ReadDecoderValue:
                     throw new InvalidDataException(
                         "Der Schreibplan darf keinen Leseschritt enthalten.");
                 default:
@@ -994,17 +994,17 @@ public sealed class InterfaceConnection : IAsyncDisposable
             }
             case "rautenhaus-sx":
             {
-                // Bus 1 is accepted only when the profile has BusSelection, and only then is the
+                // Bus 1 is accepted only when the profile has MultipleBuses, and only then is the
                 // bus selected before each access.
                 ValidateBus(
                     bus,
                     minimum: 0,
                     maximum: (byte)(_profile.Capabilities.HasFlag(
-                        InterfaceCapabilities.BusSelection)
+                        InterfaceCapabilities.MultipleBuses)
                         ? 1
                         : 0));
                 if (_profile.Capabilities.HasFlag(
-                    InterfaceCapabilities.BusSelection))
+                    InterfaceCapabilities.MultipleBuses))
                 {
                     await ExecuteAsync(
                             ClassicTrixProtocol.SelectSlx852Bus(bus),
@@ -1104,11 +1104,11 @@ public sealed class InterfaceConnection : IAsyncDisposable
                     bus,
                     minimum: 0,
                     maximum: (byte)(_profile.Capabilities.HasFlag(
-                        InterfaceCapabilities.BusSelection)
+                        InterfaceCapabilities.MultipleBuses)
                         ? 1
                         : 0));
                 if (_profile.Capabilities.HasFlag(
-                    InterfaceCapabilities.BusSelection))
+                    InterfaceCapabilities.MultipleBuses))
                 {
                     await ExecuteAsync(
                             ClassicTrixProtocol.SelectSlx852Bus(bus),

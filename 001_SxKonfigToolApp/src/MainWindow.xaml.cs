@@ -416,7 +416,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
         ? "Lesen: SX 1 senden, 1 s warten, SX 2 lesen. Schreiben: SX 1 senden, 1 s warten, SX 2 senden. Währenddessen sind alle Eingaben gesperrt."
         : "Read: send SX 1, wait 1 s, read SX 2. Write: send SX 1, wait 1 s, send SX 2. All inputs are locked during the operation.";
     /// <summary>Localized track power button text for the current state.</summary>
-    public string PowerButtonText => SelectedInterface is not null && !SelectedInterface.Capabilities.HasFlag(InterfaceCapabilities.TrackPowerControl)
+    public string PowerButtonText => SelectedInterface is not null && !SelectedInterface.Capabilities.HasFlag(InterfaceCapabilities.TrackPower)
         ? (_isGerman ? "Keine Gleisspannungsfunktion" : "No track power function")
         : _trackPowerEnabled switch
         {
@@ -429,7 +429,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
     {
         get
         {
-            if (SelectedInterface is not null && !SelectedInterface.Capabilities.HasFlag(InterfaceCapabilities.TrackPowerControl))
+            if (SelectedInterface is not null && !SelectedInterface.Capabilities.HasFlag(InterfaceCapabilities.TrackPower))
                 return _isGerman ? "Bus-Interface ohne Zentrale: keine Gleisspannungsbefehle oder Statusabfragen." : "Bus interface without command station: no track power commands or status polling.";
             if (SelectedInterface?.ProtocolId == "zs2")
                 return _isGerman ? "Grün = Gleisspannung aus · Rot = Gleisspannung an · automatische ZS2-Änderungsmeldungen" : "Green = track power off · Red = track power on · automatic ZS2 change events";
@@ -541,7 +541,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
         else
         {
             ProgrammingBuses.Add(new SxBusOption(0, "SX0"));
-            if (SelectedInterface.Capabilities.HasFlag(InterfaceCapabilities.SecondBus)) ProgrammingBuses.Add(new SxBusOption(1, "SX1"));
+            if (SelectedInterface.Capabilities.HasFlag(InterfaceCapabilities.MultipleBuses)) ProgrammingBuses.Add(new SxBusOption(1, "SX1"));
         }
         // Both selections start on the same bus, but from then on they are changed independently.
         SelectedProgrammingBus = ProgrammingBuses.FirstOrDefault();
@@ -999,7 +999,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
                     Sx2Rows[slot].Update(sx2Slots[slot]);
                 if (connection.SupportsSx2Monitoring)
                 {
-                    var occupiedSx2Slots = sx2Slots.Count(info => info.Format != Sx2SlotInfo.SlotFormat.Empty);
+                    var occupiedSx2Slots = sx2Slots.Count(info => info.Format != Sx2DecoderFormat.Empty);
                     var incompleteSx2Slots = sx2Slots.Count(info => !info.IsComplete);
                     Sx2StatusText = _isGerman
                         ? $"{occupiedSx2Slots} von {sx2Slots.Count} Slots belegt" + (incompleteSx2Slots > 0 ? $" · {incompleteSx2Slots} noch unvollständig" : string.Empty)
@@ -1081,9 +1081,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
                     SelectedProgrammingBus.Bus,
                     decoder.Parameters.Select(parameter => parameter.Number),
                     progress);
-                // A full read replaces the read snapshot. Parameters that were not transmitted are
-                // marked as such, which is the basis for later change-only writes.
-                decoder.ApplyReadValues(values, resetParameterSelection: true, markUnreadAsNotTransmitted: true);
+                // A full read replaces the read snapshot and the editable values and marks the read
+                // as complete, which is the basis for later change-only writes.
+                decoder.ApplyReadValues(values, updateEditableValues: true, markCompleteRead: true);
             },
             _isGerman ? decoder.DisplayName + " wurde vollständig gelesen." : decoder.DisplayName + " was read completely.",
             isWriteOperation: false);
@@ -1107,7 +1107,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
             isWriteOperation: true)
             && readBackValues is not null)
         {
-            decoder.ApplyReadValues(readBackValues, resetParameterSelection: false, markUnreadAsNotTransmitted: false);
+            decoder.ApplyReadValues(readBackValues, updateEditableValues: false, markCompleteRead: false);
             // The report compares intended and read-back values. The decoder view already shows
             // the read-back values at this point.
             ShowDecoderWriteVerification(values, readBackValues);
@@ -1132,7 +1132,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
             isWriteOperation: true)
             && readBackValues is not null)
         {
-            decoder.ApplyReadValues(readBackValues, resetParameterSelection: false, markUnreadAsNotTransmitted: false);
+            decoder.ApplyReadValues(readBackValues, updateEditableValues: false, markCompleteRead: false);
             ShowDecoderWriteVerification(values, readBackValues);
         }
     }
@@ -1396,13 +1396,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
         var sx2Slots = Sx2Rows.Select(row => new RemoteSx2Slot(row.Slot, row.FormatText, row.AddressText, row.SpeedText, row.DirectionText, row.LightText, row.FunctionsText, row.StateText)).ToArray();
         // The protocol version is fixed at 1 and sent to remote clients together with the full
         // state.
-        var state = new RemoteStateSnapshot(ProtocolVersion: 1, ProductVersion, _isGerman ? "de" : "en", _connection?.IsConnected == true, _isBusy,
+        var state = new RemoteStateSnapshot(ApiVersion: 1, ProductVersion, _isGerman ? "de" : "en", _connection?.IsConnected == true, _isBusy,
             ConnectionStatus, LastError, SelectedInterface?.Id, SelectedPort, SelectedBaudRate, _trackPowerEnabled, _isDecoderProgrammingModeActive, SelectedProgrammingBus?.Bus, SelectedMonitorBus?.Bus, SelectedDecoder?.Definition.Id,
             interfaces, Ports.ToArray(), buses, decoders, GeneralAddresses.Select(value => value.Value).ToArray(), monitorRows, sx2Slots, _remoteProgressText, DateTimeOffset.Now)
         {
             ColorScheme = SelectedScheme.Id,
             ColorSchemes = ColorSchemes,
-            SupportsTrackPower = SelectedInterface?.Capabilities.HasFlag(InterfaceCapabilities.TrackPowerControl) == true,
+            SupportsTrackPower = SelectedInterface?.Capabilities.HasFlag(InterfaceCapabilities.TrackPower) == true,
             SupportsWholeAddressWrite = _connection?.SupportsWholeAddressWrite == true
         };
         return state;
@@ -1549,7 +1549,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
         return await RunRemoteOperationAsync(async () =>
         {
             var values = await _connection!.ReadDecoderParametersAsync(SelectedProgrammingBus!.Bus, decoder.Parameters.Select(parameter => parameter.Number), CreateRemoteProgress(), cancellationToken);
-            decoder.ApplyReadValues(values, resetParameterSelection: true, markUnreadAsNotTransmitted: true);
+            decoder.ApplyReadValues(values, updateEditableValues: true, markCompleteRead: true);
         }, $"{decoder.DisplayName} vollständig gelesen.");
     }
     private async Task<RemoteCommandResult> WriteDecoderRemoteAsync(bool changesOnly, CancellationToken cancellationToken)
@@ -1569,7 +1569,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
             // Unlike the local write path, the read-back values are applied inside the busy
             // section. A later mismatch report therefore already shows the actually stored values
             // in the parameter list.
-            decoder.ApplyReadValues(readBack, resetParameterSelection: false, markUnreadAsNotTransmitted: false);
+            decoder.ApplyReadValues(readBack, updateEditableValues: false, markCompleteRead: false);
         }, $"{values.Count} Parameter geschrieben und geprüft.");
         if (!result.Success || readBack is null) return result;
         // A mismatch is reported as a failed result that carries the list of differing parameters,

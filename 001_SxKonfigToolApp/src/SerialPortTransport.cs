@@ -41,7 +41,7 @@ public sealed class SerialPortTransport : ISerialTransport, IAsyncDisposable
                     _ => throw new ArgumentOutOfRangeException(nameof(settings), settings.Parity, "Nicht unterstützte Parität.")
                 },
                 StopBits = settings.StopBits == 2 ? StopBits.Two : StopBits.One,
-                Handshake = settings.Handshake == Core.Interfaces.SerialHandshakeMode.Rts ? Handshake.RequestToSend : Handshake.None,
+                Handshake = settings.Handshake == Core.Interfaces.SerialHandshakeMode.RtsCts ? Handshake.RequestToSend : Handshake.None,
                 ReadTimeout = 250,
                 WriteTimeout = 1000,
                 DtrEnable = false
@@ -106,7 +106,7 @@ public sealed class SerialPortTransport : ISerialTransport, IAsyncDisposable
         await port.BaseStream.WriteAsync(data, cancellationToken).ConfigureAwait(false);
         await port.BaseStream.FlushAsync(cancellationToken).ConfigureAwait(false);
         // Outgoing data is traced only after the write and flush have succeeded.
-        Trace(SerialDataDirection.Outgoing, data);
+        Trace(SerialDataDirection.Sent, data);
     }
 
     public async ValueTask DisposeAsync() => await CloseAsync().ConfigureAwait(false);
@@ -125,7 +125,7 @@ public sealed class SerialPortTransport : ISerialTransport, IAsyncDisposable
                 if (count > 0)
                 {
                     var data = buffer.AsMemory(0, count);
-                    Trace(SerialDataDirection.Incoming, data);
+                    Trace(SerialDataDirection.Received, data);
                     DataReceived?.Invoke(this, new SerialBytesReceivedEventArgs(data));
                 }
             }

@@ -20,9 +20,9 @@ public sealed class Sx2SlotRow : INotifyPropertyChanged
     {
         Sx2DecoderFormat.Empty => "–",
         Sx2DecoderFormat.Sx2 => "SX2 (127 FS)",
-        Sx2DecoderFormat.DccShort1428 => "DCC kurz (14/28 FS)",
+        Sx2DecoderFormat.DccShort14Or28 => "DCC kurz (14/28 FS)",
         Sx2DecoderFormat.DccShort126 => "DCC kurz (126 FS)",
-        Sx2DecoderFormat.DccLong1428 => "DCC lang (14/28 FS)",
+        Sx2DecoderFormat.DccLong14Or28 => "DCC lang (14/28 FS)",
         Sx2DecoderFormat.DccLong126 => "DCC lang (126 FS)",
         Sx2DecoderFormat.Motorola => "Motorola",
         _ => $"Unbekannt (0x{_info.Preamble:X2})"

@@ -45,7 +45,7 @@ public static class ApplicationContact
 
     public static Uri CreateEmailUri(string productVersion)
     {
-        LegacyGuard.NotNullOrWhiteSpace(productVersion);
+        LegacyGuard.NotNullOrWhiteSpace(productVersion, nameof(productVersion));
         // Escaping keeps the space valid in the query, e.g. "SX-Konfig-Tool 1.2" becomes
         // "SX-Konfig-Tool%201.2".
         var subject = Uri.EscapeDataString("SX-Konfig-Tool " + productVersion);

@@ -82,7 +82,7 @@ public sealed class DebugLogService
     /// </summary>
     public void WriteSerialData(SerialDataDirection direction, ReadOnlyMemory<byte> data)
     {
-        var prefix = direction == SerialDataDirection.Transmitted ? "TX" : "RX";
+        var prefix = direction == SerialDataDirection.Sent ? "TX" : "RX";
         // Example: bytes 0x01 0xAB 0xFF become "01 AB FF"; an empty buffer is logged as "(leer)"
         // with Bytes=0.
         var hex = data.IsEmpty ? "(leer)" : BitConverter.ToString(data.ToArray()).Replace('-', ' ');

@@ -140,7 +140,7 @@ public sealed class RmxClient : IAsyncDisposable
         await SendTransactionAsync(RmxProtocol.EnableMonitoring(Rmx1Bus), RmxOpcode.Status, cancellationToken).ConfigureAwait(false);
     }
 
-    /// <summary>True = DCC/RMX on (OPC_RUN 0x06); false = 2 kHz on (OPC_STOP 0x05).</summary>
+    /// <summary>Switches track power with the mode opcode (0x03): payload 0x00, then 0x80 = on or 0x40 = off; answered by Status.</summary>
     public async Task SetTrackPowerAsync(bool enabled, CancellationToken cancellationToken = default)
     {
         EnsureConnected();
@@ -311,7 +311,7 @@ public sealed class RmxClient : IAsyncDisposable
             _channelValid[channel] = true;
             _channelReceiveVersions[channel]++;
         }
-        ChannelChanged?.Invoke(this, new RmxChannelChangedEventArgs(channel, value, isInitialValue: true, invalidatedByUnconfirmedWrite: false));
+        ChannelChanged?.Invoke(this, new RmxChannelChangedEventArgs(channel, value, isValid: true, isLocalWrite: false));
     }
 
     private void InvalidateAfterWriteUnlessValueWasReceived(int channel, byte writtenValue, long receiveVersionBeforeWrite)
@@ -324,7 +324,7 @@ public sealed class RmxClient : IAsyncDisposable
         }
         // The event carries the written value even though the cache now reports the channel as
         // unknown.
-        ChannelChanged?.Invoke(this, new RmxChannelChangedEventArgs(channel, writtenValue, isInitialValue: false, invalidatedByUnconfirmedWrite: true));
+        ChannelChanged?.Invoke(this, new RmxChannelChangedEventArgs(channel, writtenValue, isValid: false, isLocalWrite: true));
     }
 
     private void EnsureConnected() { if (!IsConnected) throw new InvalidOperationException("Keine RMX-Verbindung geöffnet."); }

@@ -31,7 +31,7 @@ public static class DecoderCatalog
     /// </summary>
     public static IReadOnlyList<DecoderDefinition> Load(string path)
     {
-        LegacyGuard.NotNullOrWhiteSpace(path);
+        LegacyGuard.NotNullOrWhiteSpace(path, nameof(path));
         using var stream = File.OpenRead(path);
         return Load(stream);
     }

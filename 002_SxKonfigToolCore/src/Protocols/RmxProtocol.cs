@@ -29,7 +29,7 @@ public static class RmxProtocol
     /// 0x80 requests track power on and 0x40 requests it off. The first payload byte is always
     /// zero.
     /// </summary>
-    public static RmxPacket SetTrackPower(bool enabled) => RmxPacket.Create(RmxOpcode.StatusSet, [0x00, enabled ? (byte)0x80 : (byte)0x40]);
+    public static RmxPacket SetTrackPower(bool enabled) => RmxPacket.Create(RmxOpcode.Mode, [0x00, enabled ? (byte)0x80 : (byte)0x40]);
 
     /// <summary>
     /// Only bit 7 of the first payload byte is read. Any other opcode or an empty payload returns
