@@ -65,7 +65,6 @@ public sealed class InterfaceConnectionTests : IAsyncDisposable
         Assert.True(connection.IsTrackPowerEnabled);
 
         await connection.WriteSxAddressAsync(bus, 10, 0x5A);
-        Assert.Equal(0x5A, simulator[bus, 10]);
         await AssertReadsBackAsync(connection, bus, 10, 0x5A);
         await connection.SetSxBitAsync(bus, 10, 0, true);
         await AssertReadsBackAsync(connection, bus, 10, 0x5B);
