@@ -10,13 +10,15 @@ namespace SxKonfigTool.Tests;
 /// InterfaceConnection as MainWindow builds it, on a pseudo-terminal against the interface
 /// stand-in of stubs/.
 /// </summary>
-public sealed class InterfaceConnectionTests : IAsyncDisposable
+public sealed class InterfaceConnectionTests : IAsyncLifetime
 {
     private readonly List<IAsyncDisposable> _connections = [];
     private readonly List<IDisposable> _simulators = [];
     private readonly List<(SerialDataDirection Direction, byte[] Data)> _trace = [];
 
-    public async ValueTask DisposeAsync()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         foreach (var connection in _connections) await connection.DisposeAsync();
         foreach (var simulator in _simulators) simulator.Dispose();
