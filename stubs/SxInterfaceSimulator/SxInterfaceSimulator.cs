@@ -126,8 +126,8 @@ public sealed class SxInterfaceSimulator : IDisposable
 
         if (_input.Count < 3) return 0;
         var (busNumber, command, data) = (_input[0], _input[1], _input[2]);
-        if (command == 0x7F) output.Add((byte)(Slot(busNumber, PowerAddress) & 0x80));
-        else if (command == 0xFF) { Write(busNumber, PowerAddress, (byte)((Slot(busNumber, PowerAddress) & 0x7F) | (data & 0x80))); output.Add(0); }
+        if (command == 0x7F) output.Add(PowerBit);
+        else if (command == 0xFF) { SwitchTrackPower(data & 0x80); output.Add(0); }
         else if ((command & 0x80) != 0) { Write(busNumber, command & 0x7F, data); output.Add(0); }
         else output.Add(Slot(busNumber, command));
         return 3;
@@ -150,12 +150,12 @@ public sealed class SxInterfaceSimulator : IDisposable
                 AddRmxPacket(output, 0x00, 0x00);
                 break;
             case 0x03 when payload is [var bus and <= 1, 0x20]:
-                AddRmxPacket(output, 0x04, (byte)(Slot(0, PowerAddress) & 0x80));
+                AddRmxPacket(output, 0x04, PowerBit);
                 for (byte address = 0; address < 112; address++) AddRmxPacket(output, 0x06, bus, address, Slot(bus, address));
                 break;
             case 0x03 when payload is [0x00, 0x80 or 0x40]:
-                Write(0, PowerAddress, (byte)((Slot(0, PowerAddress) & 0x7F) | (payload[1] & 0x80)));
-                AddRmxPacket(output, 0x04, (byte)(Slot(0, PowerAddress) & 0x80));
+                SwitchTrackPower(payload[1] & 0x80);
+                AddRmxPacket(output, 0x04, PowerBit);
                 break;
             case 0x05 when payload is [var bus and <= 1, var address and <= 111, var value]:
                 // The interface reports the written address as it now stands on the bus, and what
@@ -235,6 +235,11 @@ public sealed class SxInterfaceSimulator : IDisposable
         Slot(bus, address) = value;
         changed.Add((byte)address);
     }
+
+    private byte PowerBit => (byte)(Slot(0, PowerAddress) & 0x80);
+
+    /// <summary>Sets bit 7 of address 127 to the 0x80 bit of state and keeps the other bits.</summary>
+    private void SwitchTrackPower(int state) => Write(0, PowerAddress, (byte)((Slot(0, PowerAddress) & 0x7F) | (state & 0x80)));
 
     private ref byte Slot(int bus, int address) => ref _buses[address == PowerAddress ? 0 : bus][address];
 }
