@@ -21,8 +21,8 @@ public sealed class InterfaceConnection : IAsyncDisposable
     private readonly object _sync = new();
     private readonly Zs2StreamParser _zs2Parser = new();
     /// <summary>
-    /// Latest monitored value per (bus, address), filled only from ZS2 parser events. Buses 0 and 1
-    /// hold SX values, and bus 2 holds the SX2 slot bytes read in ReadSx2SlotsAsync.
+    /// Latest monitored value per (bus, address), filled from ZS2 parser events and from ZS2 writes.
+    /// Buses 0 and 1 hold SX values, and bus 2 holds the SX2 slot bytes read in ReadSx2SlotsAsync.
     /// </summary>
     private readonly ConcurrentDictionary<(byte Bus, byte Address), byte> _zs2Cache = new();
     private SerialPortTransport? _transport;
@@ -1066,6 +1066,9 @@ public sealed class InterfaceConnection : IAsyncDisposable
                     await ExecuteAsync(command, cancellationToken).ConfigureAwait(false);
                 }
 
+                // The written value is kept at once, so a following read-modify-write builds on
+                // it. The interface's next report for the address replaces it.
+                _zs2Cache[(bus, address)] = value;
                 break;
             case "fcc":
                 ValidateBus(

@@ -76,6 +76,18 @@ public sealed class InterfaceConnectionTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Zs2BitsSetOneAfterAnotherAllStay()
+    {
+        var (simulator, connection) = await ConnectAsync("staerz-zs2");
+        await AssertReadsBackAsync(connection, 0, 20, 0);
+        // As the address editor writes 133: bits 0, 2 and 7, each without waiting for a report.
+        foreach (byte bit in new byte[] { 0, 2, 7 }) await connection.SetSxBitAsync(0, 20, bit, true);
+        var deadline = DateTime.UtcNow.AddSeconds(3);
+        while (simulator[0, 20] != 133 && DateTime.UtcNow < deadline) await Task.Delay(20);
+        Assert.Equal(133, simulator[0, 20]);
+    }
+
+    [Fact]
     public async Task BusInterfaceWithoutCommandStationHasNoTrackPower()
     {
         var (_, connection) = await ConnectAsync("rautenhaus-slx852-standalone");
