@@ -92,16 +92,25 @@ public sealed class InterfaceConnection : IAsyncDisposable
                 "Die Interfaceverbindung ist bereits geöffnet.");
         }
 
-        // RMX has its own client and power event. A failed connect here is not cleaned up by the
-        // catch below, which covers only the raw transport path.
+        // RMX has its own client and power event. A failed connect releases the client and its
+        // handlers again, as the catch below does for the raw transport path.
         if (_profile.ProtocolId == "rmx")
         {
             var rmxTransport = new SerialPortTransport(_serialTrace);
             _rmxClient = new RmxClient(rmxTransport);
             _rmxClient.TrackPowerChanged += OnRmxTrackPowerChanged;
             _rmxClient.ConnectionError += OnRmxConnectionError;
-            await _rmxClient.ConnectAsync(portName, cancellationToken)
-                .ConfigureAwait(false);
+            try
+            {
+                await _rmxClient.ConnectAsync(portName, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            catch
+            {
+                await DisconnectAsync().ConfigureAwait(false);
+                throw;
+            }
+
             UpdateTrackPower(_rmxClient.IsTrackPowerEnabled);
             StartStatusPolling();
             return;
@@ -110,10 +119,10 @@ public sealed class InterfaceConnection : IAsyncDisposable
         _transport = new SerialPortTransport(_serialTrace);
         _transport.DataReceived += OnDataReceived;
         _transport.TransportError += OnTransportError;
-        await _transport.OpenAsync(portName, _settings, cancellationToken)
-            .ConfigureAwait(false);
         try
         {
+            await _transport.OpenAsync(portName, _settings, cancellationToken)
+                .ConfigureAwait(false);
             // Interfaces without power control have nothing to poll. A read of bus 0, address 0
             // serves as a connection probe, so a silent device fails ConnectAsync.
             if (!SupportsTrackPower)
@@ -127,8 +136,8 @@ public sealed class InterfaceConnection : IAsyncDisposable
         }
         catch
         {
-            // Any failure after the port is open closes it again before rethrowing, so IsConnected
-            // is false and a new ConnectAsync can be made.
+            // Any failure, a failed open included, closes and releases the transport before
+            // rethrowing, so IsConnected is false and a new ConnectAsync can be made.
             await DisconnectAsync().ConfigureAwait(false);
             throw;
         }

@@ -1452,6 +1452,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
                     if (!string.IsNullOrWhiteSpace(command.Port)) SelectedPort = command.Port!;
                     if (command.BaudRate is not null && SelectedInterface.SupportedBaudRates.Contains(command.BaudRate.Value)) SelectedBaudRate = command.BaudRate.Value;
                     return RemoteSuccess("Verbindungseinstellungen übernommen.");
+                // Connecting, disconnecting and switching track power also wait for no running
+                // operation, as the local buttons are locked while one runs.
+                case "connect" or "disconnect" or "toggleTrackPower" or "setTrackPower" when _isBusy: return RemoteFailure(RemoteBusyMessage);
                 // ConnectSelectedAsync reports failure only through LastError, never by throwing.
                 // The result is therefore judged by whether a live connection exists afterwards.
                 case "connect": await ConnectSelectedAsync(); return _connection?.IsConnected == true ? RemoteSuccess("Interface verbunden.") : RemoteFailure(LastError);
@@ -1579,6 +1582,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
     }
     private async Task<RemoteCommandResult> RunRemoteOperationAsync(Func<Task> operation, string successMessage)
     {
+        // Like the locked local buttons, a bus operation waits for no other one: it is refused, so
+        // it neither interleaves with the running one nor clears that one's busy state early.
+        if (_isBusy) return RemoteFailure(RemoteBusyMessage);
         SetBusy(true);
         LastError = string.Empty;
         try
@@ -1631,6 +1637,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
     }
     private static RemoteCommandResult RemoteSuccess(string message, object? data = null) => new(true, message, data);
     private static RemoteCommandResult RemoteFailure(string message) => new(false, message, null);
+    private const string RemoteBusyMessage = "Ein anderer Vorgang läuft bereits / Another operation is running.";
 
     /// <summary>Formats technical transport exceptions into an immediately actionable user message.</summary>
     private string CreateActionableError(Exception exception, bool connecting)

@@ -119,6 +119,16 @@ public sealed class RemoteControlServerTests : IAsyncLifetime
         var listener = new TcpListener(IPAddress.Any, _server.Port);
         listener.Start();
         listener.Stop();
+
+        // The discovery port is held by another program, so the search answer fails to bind;
+        // stopping still switches the server off.
+        using (var blocker = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+        {
+            blocker.Bind(new IPEndPoint(IPAddress.Any, RemoteProtocol.DiscoveryPort));
+            await _server.StartAsync(_server.Port);
+            await _server.StopAsync();
+        }
+        Assert.Equal(("Server ausgeschaltet", false), (_server.StatusText, _server.IsRunning));
     }
 
     [Fact]

@@ -66,7 +66,17 @@ public sealed class RemoteControlServer : IAsyncDisposable
         application.MapGet("/api/v1/decoder-parameters/export", ExportParameterFileAsync);
         application.Map("/ws", StreamStateAsync);
 
-        await application.StartAsync(cancellationToken);
+        try
+        {
+            await application.StartAsync(cancellationToken);
+        }
+        catch
+        {
+            // Ein belegter Port lässt den Start scheitern; die gebaute Anwendung wird dann wieder freigegeben.
+            await application.DisposeAsync();
+            throw;
+        }
+
         _application = application;
         Port = port;
         _discoveryCancellation = new CancellationTokenSource();
@@ -96,6 +106,10 @@ public sealed class RemoteControlServer : IAsyncDisposable
             catch (OperationCanceledException)
             {
                 // Normales Beenden der Suchantwort.
+            }
+            catch (SocketException)
+            {
+                // Die Suchantwort war schon mit einem Socketfehler beendet, etwa weil der Suchport belegt war.
             }
         }
 
