@@ -1452,8 +1452,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
                     if (!string.IsNullOrWhiteSpace(command.Port)) SelectedPort = command.Port!;
                     if (command.BaudRate is not null && SelectedInterface.SupportedBaudRates.Contains(command.BaudRate.Value)) SelectedBaudRate = command.BaudRate.Value;
                     return RemoteSuccess("Verbindungseinstellungen übernommen.");
-                // Connecting, disconnecting and switching track power also wait for no running
-                // operation, as the local buttons are locked while one runs.
+                // Connecting, disconnecting and switching track power are refused too while an
+                // operation runs, as the local buttons are locked then.
                 case "connect" or "disconnect" or "toggleTrackPower" or "setTrackPower" when _isBusy: return RemoteFailure(RemoteBusyMessage);
                 // ConnectSelectedAsync reports failure only through LastError, never by throwing.
                 // The result is therefore judged by whether a live connection exists afterwards.
