@@ -22,16 +22,3 @@ public sealed class RmxChannelChangedEventArgs : EventArgs
     public bool IsValid { get; }
     public bool IsLocalWrite { get; }
 }
-
-/// <summary>
-/// Reports the new track power state; true means power is on.
-/// </summary>
-public sealed class RmxTrackPowerChangedEventArgs : EventArgs
-{
-    public RmxTrackPowerChangedEventArgs(bool isEnabled)
-    {
-        IsEnabled = isEnabled;
-    }
-
-    public bool IsEnabled { get; }
-}

@@ -17,13 +17,3 @@ public enum RmxOpcode : byte
     LocoFunctions = 0x28,
     ProgrammingTrack = 0xC0
 }
-
-/// <summary>
-/// Frame parser stages: header, then length byte, then that many payload bytes.
-/// </summary>
-public enum RmxParserState
-{
-    WaitForHeader,
-    ReadLength,
-    ReadPayload
-}
