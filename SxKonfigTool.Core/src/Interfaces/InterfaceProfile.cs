@@ -14,5 +14,3 @@ public sealed record InterfaceProfile(
     InterfaceCapabilities Capabilities,
     ProtocolEvidence Evidence,
     string EvidenceNote);
-
-public sealed record SerialLineConfiguration(int BaudRate, int DataBits, int StopBits, SerialParityMode Parity, SerialHandshakeMode Handshake);

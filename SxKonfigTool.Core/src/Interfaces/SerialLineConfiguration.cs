@@ -1,18 +1,3 @@
 namespace SxKonfigTool.Core.Interfaces;
 
-public enum SerialHandshakeMode
-{
-    None,
-    RtsCts
-}
-
-/// <summary>
-/// Records how far the protocol description for an interface has been confirmed.
-/// </summary>
-public enum ProtocolEvidence
-{
-    ManufacturerProtocolDocumentation,
-    ManufacturerOperatingManual,
-    ReverseEngineered,
-    NotYetVerified
-}
+public sealed record SerialLineConfiguration(int BaudRate, int DataBits, int StopBits, SerialParityMode Parity, SerialHandshakeMode Handshake);

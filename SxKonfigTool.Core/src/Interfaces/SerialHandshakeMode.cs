@@ -1,0 +1,7 @@
+namespace SxKonfigTool.Core.Interfaces;
+
+public enum SerialHandshakeMode
+{
+    None,
+    RtsCts
+}
