@@ -534,11 +534,11 @@ public sealed class InterfaceConnection : IAsyncDisposable
                     .ConfigureAwait(false);
                 // The FCC SX2 snapshot is split into 96-byte blocks per bus, so bus 1 begins at
                 // byte 96.
-                int offset = selectedBus * 96;
+                int offset = selectedBus * Sx2SlotDecoder.BytesPerBus;
                 return Sx2SlotDecoder.DecodeFccBus(
                     response.AsSpan(
                         offset,
-                        96));
+                        Sx2SlotDecoder.BytesPerBus));
             }
             finally
             {
@@ -571,7 +571,7 @@ public sealed class InterfaceConnection : IAsyncDisposable
                 }
             }
 
-            var values = new byte?[96];
+            var values = new byte?[Sx2SlotDecoder.BytesPerBus];
             for (byte address = 0;
                 address < values.Length;
                 address++)
@@ -1507,7 +1507,7 @@ public sealed class InterfaceConnection : IAsyncDisposable
         }
 
         if (args.Bus != 0 ||
-            args.Address != 127)
+            args.Address != Zs2Protocol.PowerAddress)
         {
             return;
         }

@@ -103,7 +103,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
         GeneralAddresses = new ObservableCollection<SxAddressValue>(Enumerable.Range(0, 3).Select(address => new SxAddressValue(address)));
         // 112 rows for SX addresses 0–111. The monitor loop indexes snapshot values by this count.
         MonitorRows = new ObservableCollection<SxMonitorRow>(Enumerable.Range(0, 112).Select(address => new SxMonitorRow(address)));
-        Sx2Rows = new ObservableCollection<Sx2SlotRow>(Enumerable.Range(0, 16).Select(slot => new Sx2SlotRow(slot)));
+        Sx2Rows = new ObservableCollection<Sx2SlotRow>(Enumerable.Range(0, Sx2SlotDecoder.SlotCount).Select(slot => new Sx2SlotRow(slot)));
         _monitorHighlightTimer.Tick += OnMonitorHighlightTimerTick;
         LoadDecoderDefinitions();
         // Assigning the interface here also builds the baud-rate and bus lists. OnLoaded replaces
@@ -885,7 +885,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
                 // pass then cannot mix reads from two buses.
                 var connection = _connection;
                 var bus = SelectedProgrammingBus;
-                var modeValue = await connection.ReadSxAddressAsync(bus.Bus, 106, cancellationToken);
+                var modeValue = await connection.ReadSxAddressAsync(bus.Bus, DecoderProgrammingMode.StatusAddress, cancellationToken);
                 var active = DecoderProgrammingMode.IsActive(modeValue);
                 // Only transitions are logged, so a stable state does not write a line every
                 // second.
@@ -1394,9 +1394,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
             parameter.Number, parameter.Name, parameter.Value.Value, parameter.ReadValue, parameter.IsChanged, parameter.TestAction?.Bit, parameter.TestAction?.Value, parameter.IsTestActionActive)).ToArray())).ToArray();
         var monitorRows = MonitorRows.Select(row => new RemoteMonitorValue(row.Address, row.Value, row.IsHighlighted)).ToArray();
         var sx2Slots = Sx2Rows.Select(row => new RemoteSx2Slot(row.Slot, row.FormatText, row.AddressText, row.SpeedText, row.DirectionText, row.LightText, row.FunctionsText, row.StateText)).ToArray();
-        // The protocol version is fixed at 1 and sent to remote clients together with the full
-        // state.
-        var state = new RemoteStateSnapshot(ApiVersion: 1, ProductVersion, _isGerman ? "de" : "en", _connection?.IsConnected == true, _isBusy,
+        // The protocol version is sent to remote clients together with the full state.
+        var state = new RemoteStateSnapshot(ApiVersion: RemoteProtocol.ApiVersion, ProductVersion, _isGerman ? "de" : "en", _connection?.IsConnected == true, _isBusy,
             ConnectionStatus, LastError, SelectedInterface?.Id, SelectedPort, SelectedBaudRate, _trackPowerEnabled, _isDecoderProgrammingModeActive, SelectedProgrammingBus?.Bus, SelectedMonitorBus?.Bus, SelectedDecoder?.Definition.Id,
             interfaces, Ports.ToArray(), buses, decoders, GeneralAddresses.Select(value => value.Value).ToArray(), monitorRows, sx2Slots, _remoteProgressText, DateTimeOffset.Now)
         {

@@ -14,7 +14,6 @@ namespace SxKonfigTool.App.Remote;
 
 public sealed class RemoteControlServer : IAsyncDisposable
 {
-    private const int DiscoveryPort = 53143;
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly IRemoteControlBackend _backend;
     private readonly string _productVersion;
@@ -32,7 +31,7 @@ public sealed class RemoteControlServer : IAsyncDisposable
     [MemberNotNullWhen(true, nameof(_application))]
     public bool IsRunning => _application is not null;
 
-    public int Port { get; private set; } = 53142;
+    public int Port { get; private set; } = RemoteProtocol.DefaultServerPort;
 
     public IReadOnlyList<string> Addresses => GetLocalIpv4Addresses();
 
@@ -184,7 +183,7 @@ public sealed class RemoteControlServer : IAsyncDisposable
     {
         using var udp = new UdpClient(AddressFamily.InterNetwork);
         udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-        udp.Client.Bind(new IPEndPoint(IPAddress.Any, DiscoveryPort));
+        udp.Client.Bind(new IPEndPoint(IPAddress.Any, RemoteProtocol.DiscoveryPort));
 
         while (!cancellationToken.IsCancellationRequested)
         {
@@ -198,12 +197,12 @@ public sealed class RemoteControlServer : IAsyncDisposable
                 return;
             }
 
-            if (!string.Equals(Encoding.UTF8.GetString(datagram.Buffer), "SXKONFIG_DISCOVER_V1", StringComparison.Ordinal))
+            if (!string.Equals(Encoding.UTF8.GetString(datagram.Buffer), RemoteProtocol.DiscoveryRequest, StringComparison.Ordinal))
             {
                 continue;
             }
 
-            var response = new RemoteDiscoveryResponse("SX-Konfig-Tool", 1, _productVersion, Environment.MachineName, Port);
+            var response = new RemoteDiscoveryResponse("SX-Konfig-Tool", RemoteProtocol.ApiVersion, _productVersion, Environment.MachineName, Port);
             var bytes = JsonSerializer.SerializeToUtf8Bytes(response, JsonOptions);
             await udp.SendAsync(bytes, datagram.RemoteEndPoint, cancellationToken);
         }

@@ -26,7 +26,7 @@ public sealed record RemoteServerPreferences(int Port)
             // A damaged local preference must not block hardware maintenance.
         }
 
-        return new RemoteServerPreferences(53142);
+        return new RemoteServerPreferences(RemoteProtocol.DefaultServerPort);
     }
 
     public void Save()
