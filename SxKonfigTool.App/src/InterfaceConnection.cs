@@ -176,13 +176,11 @@ public sealed class InterfaceConnection : IAsyncDisposable
                     .ConfigureAwait(false);
                 return;
             case "zs2":
-                var zs2Command = Zs2Protocol.SetTrackPower(enabled);
-                await SendZs2AndAwaitPowerAsync(zs2Command, enabled, cancellationToken)
+                await SendZs2AndAwaitPowerAsync(Zs2Protocol.SetTrackPower(enabled), enabled, cancellationToken)
                     .ConfigureAwait(false);
                 return;
             case "fcc":
-                var fccCommand = FccProtocol.SetTrackPower(enabled);
-                var response = await ExecuteAsync(fccCommand, cancellationToken)
+                var response = await ExecuteAsync(FccProtocol.SetTrackPower(enabled), cancellationToken)
                     .ConfigureAwait(false);
                 if (!FccProtocol.IsSuccessfulWriteResponse(response))
                 {
@@ -206,12 +204,12 @@ public sealed class InterfaceConnection : IAsyncDisposable
                 break;
             case "trix-classic":
             case "rautenhaus-sx":
-                const byte casAddress = 127;
-                byte casValue = enabled
+                const byte classicAddress = 127;
+                byte classicValue = enabled
                     ? (byte)128
                     : (byte)0;
                 await ExecuteAsync(
-                    ClassicTrixProtocol.Write(casAddress, casValue),
+                    ClassicTrixProtocol.Write(classicAddress, classicValue),
                     cancellationToken)
                     .ConfigureAwait(false);
                 break;
@@ -254,10 +252,9 @@ public sealed class InterfaceConnection : IAsyncDisposable
                 await _rmxClient!
                     .RefreshTrackPowerStatusAsync(cancellationToken)
                     .ConfigureAwait(false);
-                bool? rmxStatus = _rmxClient.IsTrackPowerEnabled;
                 // A client that has not yet received a status leaves the value null. This is
                 // treated as an error, so polling counts it as a failure.
-                if (rmxStatus is not { } rmxEnabled)
+                if (_rmxClient.IsTrackPowerEnabled is not { } rmxEnabled)
                 {
                     throw new InvalidDataException(
                         "RMX hat noch keinen gültigen Status gemeldet.");
@@ -297,12 +294,12 @@ public sealed class InterfaceConnection : IAsyncDisposable
                 break;
             case "trix-classic":
             case "rautenhaus-sx":
-                var casResponse = await ExecuteAsync(
+                var classicResponse = await ExecuteAsync(
                     ClassicTrixProtocol.Read(127, 0),
                     cancellationToken)
                     .ConfigureAwait(false);
                 UpdateTrackPower(
-                    (casResponse[0] & 128) != 0);
+                    (classicResponse[0] & 128) != 0);
                 break;
             default:
                 throw new NotSupportedException(
@@ -577,7 +574,7 @@ public sealed class InterfaceConnection : IAsyncDisposable
                 address++)
             {
                 values[address] = _zs2Cache.TryGetValue(
-                    ((byte)2, address),
+                    (2, address),
                     out byte value)
                     ? value
                     : null;
@@ -952,8 +949,7 @@ public sealed class InterfaceConnection : IAsyncDisposable
                 ValidateBus(bus, minimum: 1, maximum: 1);
                 // RMX reads never touch the port. They return the client's cached channel or throw
                 // if none has arrived yet.
-                byte? rmxValue = _rmxClient!.ReadCachedChannel(address);
-                if (rmxValue is not { } cachedValue)
+                if (_rmxClient!.ReadCachedChannel(address) is not { } cachedValue)
                 {
                     throw new InvalidDataException(
                         $"RMX1 hat für SX-Adresse {address} noch keinen gültigen Monitoringwert geliefert.");
@@ -1021,10 +1017,8 @@ public sealed class InterfaceConnection : IAsyncDisposable
                         .ConfigureAwait(false);
                 }
 
-                // The second argument of Read is passed as 0 here.
-                const byte cachedValue = 0;
                 var response = await ExecuteAsync(
-                        RautenhausSxProtocol.Read(address, cachedValue),
+                        RautenhausSxProtocol.Read(address, dummy: 0),
                         cancellationToken)
                     .ConfigureAwait(false);
                 return response[0];
@@ -1035,9 +1029,8 @@ public sealed class InterfaceConnection : IAsyncDisposable
                     bus,
                     minimum: 0,
                     maximum: 0);
-                const byte cachedValue = 0;
                 var response = await ExecuteAsync(
-                        ClassicTrixProtocol.Read(address, cachedValue),
+                        ClassicTrixProtocol.Read(address, dummy: 0),
                         cancellationToken)
                     .ConfigureAwait(false);
                 return response[0];
@@ -1283,8 +1276,7 @@ public sealed class InterfaceConnection : IAsyncDisposable
             // The waiter is created before the commands are written, so a fast report of address
             // 127 cannot arrive with no waiter installed.
             var waiter = PrepareZs2PowerWaiter();
-            var commands = Zs2Protocol.ResetAndEnableMonitoring();
-            foreach (var command in commands)
+            foreach (var command in Zs2Protocol.ResetAndEnableMonitoring())
             {
                 await _transport!.WriteAsync(command.Request, cancellationToken).ConfigureAwait(false);
             }
@@ -1480,10 +1472,8 @@ public sealed class InterfaceConnection : IAsyncDisposable
             // Bytes beyond the expected length are discarded. Bytes that arrive while no reply is
             // pending are dropped by the early return above. The reply completes once the count
             // reaches the expected length exactly.
-            var bytes = args.Data.Span;
-            for (int index = 0; index < bytes.Length; index++)
+            foreach (byte value in args.Data.Span)
             {
-                byte value = bytes[index];
                 if (_pendingResponse.Bytes.Count < _pendingResponse.ExpectedLength)
                 {
                     _pendingResponse.Bytes.Add(value);

@@ -667,12 +667,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
         LastError = string.Empty;
         try
         {
-            // The requested state is kept only for the log. The displayed state changes only
-            // through the TrackPowerChanged event.
-            var requestedState = enabled;
+            // The displayed state changes only through the TrackPowerChanged event.
             await _connection.SetTrackPowerAsync(enabled);
             ConnectionStatus = _isGerman ? "Gleisspannungsbefehl bestätigt." : "Track power command confirmed.";
-            WriteDebugLog("Gleisspannung", "Schaltbefehl bestätigt: " + (requestedState ? "ein" : "aus"));
+            WriteDebugLog("Gleisspannung", "Schaltbefehl bestätigt: " + (enabled ? "ein" : "aus"));
         }
         catch (Exception exception)
         {
@@ -891,8 +889,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
                 // second.
                 if (_isDecoderProgrammingModeActive != active)
                 {
-                    const string diagnosticCategory = "Programmiermodus";
-                    WriteDebugLog(diagnosticCategory, $"{bus.DisplayName}: SX 106={modeValue}, Bit 5={(active ? 1 : 0)}, Programmiermodus={(active ? "aktiv" : "inaktiv")}");
+                    WriteDebugLog("Programmiermodus", $"{bus.DisplayName}: SX 106={modeValue}, Bit 5={(active ? 1 : 0)}, Programmiermodus={(active ? "aktiv" : "inaktiv")}");
                 }
                 SetDecoderProgrammingMode(active);
 
@@ -1395,7 +1392,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
         var monitorRows = MonitorRows.Select(row => new RemoteMonitorValue(row.Address, row.Value, row.IsHighlighted)).ToArray();
         var sx2Slots = Sx2Rows.Select(row => new RemoteSx2Slot(row.Slot, row.FormatText, row.AddressText, row.SpeedText, row.DirectionText, row.LightText, row.FunctionsText, row.StateText)).ToArray();
         // The protocol version is sent to remote clients together with the full state.
-        var state = new RemoteStateSnapshot(ApiVersion: RemoteProtocol.ApiVersion, ProductVersion, _isGerman ? "de" : "en", _connection?.IsConnected == true, _isBusy,
+        return new RemoteStateSnapshot(ApiVersion: RemoteProtocol.ApiVersion, ProductVersion, _isGerman ? "de" : "en", _connection?.IsConnected == true, _isBusy,
             ConnectionStatus, LastError, SelectedInterface?.Id, SelectedPort, SelectedBaudRate, _trackPowerEnabled, _isDecoderProgrammingModeActive, SelectedProgrammingBus?.Bus, SelectedMonitorBus?.Bus, SelectedDecoder?.Definition.Id,
             interfaces, Ports.ToArray(), buses, decoders, GeneralAddresses.Select(value => value.Value).ToArray(), monitorRows, sx2Slots, _remoteProgressText, DateTimeOffset.Now)
         {
@@ -1404,7 +1401,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged, IRemoteControl
             SupportsTrackPower = SelectedInterface?.Capabilities.HasFlag(InterfaceCapabilities.TrackPower) == true,
             SupportsWholeAddressWrite = _connection?.SupportsWholeAddressWrite == true
         };
-        return state;
     }
 
     /// <summary>

@@ -119,7 +119,7 @@ public sealed class RmxClient : IAsyncDisposable
     public async Task InitializeAsync(CancellationToken cancellationToken = default)
     {
         EnsureConnected();
-        var response = await SendTransactionAsync(RmxProtocol.Initialize(), RmxOpcode.Ok, cancellationToken).ConfigureAwait(false);
+        await SendTransactionAsync(RmxProtocol.Initialize(), RmxOpcode.Ok, cancellationToken).ConfigureAwait(false);
         IsInitialized = true;
     }
 

@@ -54,7 +54,7 @@ public static class Zs2Protocol
     public static bool TryDecodeMonitoringEvent(ReadOnlySpan<byte> frame, out byte bus, out byte address, out byte value)
     {
         // Bus 0/1: Adresse 0..127; virtueller SX2-Bus 2: 0..95.
-        if (frame.Length == 3 && frame[0] <= 2 && frame[1] <= (frame[0] == 2 ? (byte)95 : (byte)127))
+        if (frame.Length == 3 && frame[0] <= 2 && frame[1] <= (frame[0] == 2 ? 95 : 127))
         {
             bus = frame[0]; address = frame[1]; value = frame[2];
             return true;
