@@ -7,7 +7,7 @@ namespace SxKonfigTool.Core;
 /// <summary>
 /// Convenience operations for RMX-128 configurations on the automatically assigned RMX1 bus.
 /// The RMX-128 has two independent 8-bit buses; bus assignment is not user-configurable. RMX2 is
-/// defined by the protocol manual but intentionally remains unimplemented in this port.
+/// defined by the protocol manual but intentionally remains unimplemented here.
 /// </summary>
 public sealed class RmxClient : IAsyncDisposable
 {
