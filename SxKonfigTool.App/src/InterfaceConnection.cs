@@ -23,8 +23,12 @@ public sealed class InterfaceConnection : IAsyncDisposable
     /// <summary>
     /// Latest monitored value per (bus, address), filled from ZS2 parser events and from ZS2 writes.
     /// Buses 0 and 1 hold SX values, and bus 2 holds the SX2 slot bytes read in ReadSx2SlotsAsync.
+    /// A write that changes a value waits for its report, so no report of an earlier write
+    /// arrives after a later one.
     /// </summary>
     private readonly ConcurrentDictionary<(byte Bus, byte Address), byte> _zs2Cache = new();
+    /// <summary>The ZS2 writes that wait for the report of their (bus, address, value).</summary>
+    private readonly ConcurrentDictionary<(byte Bus, byte Address, byte Value), TaskCompletionSource> _pendingZs2Writes = new();
     private SerialPortTransport? _transport;
     private RmxClient? _rmxClient;
     private PendingResponse? _pendingResponse;
@@ -1062,14 +1066,38 @@ public sealed class InterfaceConnection : IAsyncDisposable
                     minimum: 0,
                     maximum: 1);
                 // A ZS2 write may need several commands, and each goes through ExecuteAsync in
-                // order.
-                foreach (var command in Zs2Protocol.WriteOnBus(bus, address, value))
+                // order. The interface reports a changed address shortly after the write. When the
+                // cache holds another value, the write waits up to 2 seconds for the report of the
+                // written value, as the power command waits for address 127. Reports of earlier
+                // writes arrive before it. An unchanged value is not reported and not waited for.
+                var report = _zs2Cache.TryGetValue((bus, address), out byte cachedValue) && cachedValue != value
+                    ? _pendingZs2Writes[(bus, address, value)] = new(TaskCreationOptions.RunContinuationsAsynchronously)
+                    : null;
+                try
                 {
-                    await ExecuteAsync(command, cancellationToken).ConfigureAwait(false);
+                    foreach (var command in Zs2Protocol.WriteOnBus(bus, address, value))
+                    {
+                        await ExecuteAsync(command, cancellationToken).ConfigureAwait(false);
+                    }
+
+                    if (report is not null)
+                    {
+                        await report.Task.WaitAsync(TimeSpan.FromSeconds(2), cancellationToken)
+                            .ConfigureAwait(false);
+                    }
+                }
+                catch (TimeoutException)
+                {
+                    throw new TimeoutException(
+                        $"ZS2 hat das Schreiben von SX-Adresse {address} nicht innerhalb von 2 Sekunden gemeldet.");
+                }
+                finally
+                {
+                    _pendingZs2Writes.TryRemove((bus, address, value), out _);
                 }
 
-                // The written value is kept at once, so a following read-modify-write builds on
-                // it. The interface's next report for the address replaces it.
+                // The written value is kept, so a following read-modify-write builds on it also
+                // when no report was awaited.
                 _zs2Cache[(bus, address)] = value;
                 break;
             case "fcc":
@@ -1170,12 +1198,14 @@ public sealed class InterfaceConnection : IAsyncDisposable
 
         lock (_sync)
         {
-            // Callers still waiting for a reply or a ZS2 power report fail with an IOException
-            // instead of running into their timeout.
+            // Callers still waiting for a reply or a ZS2 power or write report fail with an
+            // IOException instead of running into their timeout.
             _pendingResponse?.Completion.TrySetException(new IOException("Verbindung wurde getrennt."));
             _pendingResponse = null;
             _pendingZs2Power?.TrySetException(new IOException("Verbindung wurde getrennt."));
             _pendingZs2Power = null;
+            foreach (var report in _pendingZs2Writes.Values) report.TrySetException(new IOException("Verbindung wurde getrennt."));
+            _pendingZs2Writes.Clear();
             // The parser and cache are reset so that a later connection starts without stale ZS2
             // values.
             _zs2Parser.Reset();
@@ -1494,6 +1524,8 @@ public sealed class InterfaceConnection : IAsyncDisposable
         if (args.Address <= 111)
         {
             _zs2Cache[(args.Bus, args.Address)] = args.Value;
+            // Completes the write that waits for this value, if any.
+            if (_pendingZs2Writes.TryRemove((args.Bus, args.Address, args.Value), out var report)) report.TrySetResult();
         }
 
         if (args.Bus != 0 ||

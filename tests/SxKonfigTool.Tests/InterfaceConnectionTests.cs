@@ -80,10 +80,9 @@ public sealed class InterfaceConnectionTests : IAsyncLifetime
     {
         var (simulator, connection) = await ConnectAsync("staerz-zs2");
         await AssertReadsBackAsync(connection, 0, 20, 0);
-        // As the address editor writes 133: bits 0, 2 and 7, each without waiting for a report.
+        // As the address editor writes 133: bits 0, 2 and 7 one after another. Each write returns
+        // once its report has come, so the stand-in holds the value by then.
         foreach (byte bit in new byte[] { 0, 2, 7 }) await connection.SetSxBitAsync(0, 20, bit, true);
-        var deadline = DateTime.UtcNow.AddSeconds(3);
-        while (simulator[0, 20] != 133 && DateTime.UtcNow < deadline) await Task.Delay(20);
         Assert.Equal(133, simulator[0, 20]);
     }
 
